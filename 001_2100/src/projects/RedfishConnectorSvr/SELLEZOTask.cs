@@ -1,0 +1,4 @@
+namespace Eldeto.Redfish.Connector
+{
+    public delegate void SELLEZOTaskDoneCallback(string key, SELLEZOResult result);
+}

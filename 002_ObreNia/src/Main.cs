@@ -1,0 +1,880 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
+using System.Xml;
+using System.Runtime.Serialization.Json;
+using System.IO.Pipes;
+using System.ServiceModel;
+using Eldeto.Redfish.Connector;
+using System.Threading;
+using System.Xaml;
+using com.Eldeto.Log;
+using System.Web.Script.Serialization;
+
+
+
+namespace ObreNia
+{
+    public class SELLEZOResult
+    {
+        public string type;
+        public int state;
+        public int code;
+        public string errorMsg = "";
+        public string data = "";
+        public DateTime dt = DateTime.MinValue;
+    }
+
+    public class IPCClient : IPCServiceCallback
+    {
+        private static DuplexChannelFactory<IPCService> l_factory = null;
+        private static IPCService _ipcService = null;
+
+        private static IPCClient _instance = null;
+        private Mutex mut = new Mutex();
+
+        private static readonly object _lock = new object();
+
+        private IPCClient()
+        {
+        }
+
+        public static IPCClient GetInstance()
+        {
+            if (_instance == null)
+            {
+                try
+                {
+                    NetNamedPipeBinding binding = new NetNamedPipeBinding
+                    {
+                        MaxReceivedMessageSize = 512 * 1000,
+                        ReaderQuotas = new System.Xml.XmlDictionaryReaderQuotas
+                        {
+                            MaxStringContentLength = 256 * 1000
+                        }
+                    };
+
+                    _instance = new IPCClient();
+                    l_factory = new DuplexChannelFactory<IPCService>(new InstanceContext(_instance), binding, new EndpointAddress("net.pipe://localhost/EldetoRedfishConnector"));
+                    _ipcService = l_factory.CreateChannel();
+                }
+                catch (CommunicationException e)
+                {
+                    MyLog.writeLog("IPCClient.GetInstance", e.Message);
+                    l_factory.Abort();
+                }
+                catch (TimeoutException toe)
+                {
+                    MyLog.writeLog("IPCClient.GetInstance", toe.Message);
+                }
+                catch (Exception e)
+                {
+                    MyLog.writeLog("IPCClient.GetInstance", e.Message);
+                    return null;
+                }
+            }
+
+            return _instance;
+        }
+
+        public bool opened()
+        {
+            return (l_factory != null && l_factory.State == CommunicationState.Opened);
+        }
+
+        static void open()
+        {
+            if (l_factory.State != CommunicationState.Opened)
+            {
+                NetNamedPipeBinding binding = new NetNamedPipeBinding
+                {
+                    MaxReceivedMessageSize = 512 * 1000,
+                    ReaderQuotas = new System.Xml.XmlDictionaryReaderQuotas
+                    {
+                        MaxStringContentLength = 256 * 1000
+                    }
+                };
+
+                _instance = new IPCClient();
+                l_factory = new DuplexChannelFactory<IPCService>(new InstanceContext(_instance), binding, new EndpointAddress("net.pipe://localhost/EldetoRedfishConnector"));
+                _ipcService = l_factory.CreateChannel();
+            }
+        }
+
+        static void abort()
+        {
+            l_factory.Abort();
+        }
+
+        private IPCService service
+        {
+            get { return _ipcService; }
+        }
+
+        public void onServiceCallback(string message)
+        {
+        }
+
+        public string getHostState(string ip)
+        {
+            string _return = "";
+            int count = 0;
+            while (count < 3)
+            {
+                try
+                {
+                    open();
+                    _return = _ipcService.getHostState(ip);
+                }
+                catch (Exception e)
+                {
+                    MyLog.writeLog("IPCClient.getHostState", e.Message);
+                    abort();
+                    _return = "";
+                    ++count;
+                    continue;
+                }
+                break;
+            }
+
+            return _return;
+        }
+
+        public string execute(string ip, string cmd)
+        {
+            string _return = "";
+            int count = 0;
+            while (count < 3)
+            {
+                try
+                {
+                    open();
+                    _return = _ipcService.execute(ip, cmd);
+                }
+                catch (Exception e)
+                {
+                    MyLog.writeLog("IPCClient.execute", e.Message);
+                    abort();
+                    _return = "";
+                    ++count;
+                    continue;
+                }
+                break;
+            }
+
+            return _return;
+        }
+
+        public string getMELTable(string ip, int page, int perPage)
+        {
+            string _return = "";
+            int count = 0;
+            while (count < 3)
+            {
+                try
+                {
+                    open();
+
+                    _return = _ipcService.getMELTable(ip, page, perPage);
+                }
+                catch (Exception e)
+                {
+                    MyLog.writeLog("IPCClient.getMELTable", e.Message);
+                    abort();
+                    ++count;
+                    continue;
+                }
+                break;
+            }
+
+            return _return;
+        }
+
+        public string getHELTable(string ip, int page, int perPage)
+        {
+            string _return = "";
+            int count = 0;
+            while (count < 3)
+            {
+                try
+                {
+                    open();
+
+                    _return = _ipcService.getHELTable(ip, page, perPage);
+                }
+                catch (Exception e)
+                {
+                    MyLog.writeLog("IPCClient.getHELTable", e.Message);
+                    abort();
+                    ++count;
+                    continue;
+                }
+                break;
+            }
+
+            return _return;
+        }
+
+        public string getDeepResult(string ip)
+        {
+            string _return = "";
+            int count = 0;
+            while (count < 3)
+            {
+                try
+                {
+                    open();
+                    _return = _ipcService.getDeepResult(ip);
+                }
+                catch (Exception e)
+                {
+                    abort();
+                    _return = e.Message;
+                    ++count;
+                    continue;
+                }
+                break;
+            }
+
+            return _return;
+        }
+
+        public string getResources(string ip)
+        {
+            string _return = "";
+            int count = 0;
+            while (count < 3)
+            {
+                try
+                {
+                    open();
+
+                    _return = _ipcService.getResources(ip);
+                }
+                catch (Exception e)
+                {
+                    MyLog.writeLog("IPCClient.getResources", e.Message);
+                    abort();
+                    _return = "";
+                    ++count;
+                    continue;
+                }
+                break;
+            }
+
+            return _return;
+        }
+
+        public List<string> getResultKeys(string ip)
+        {
+            int count = 0;
+            while (count < 3)
+            {
+                try
+                {
+                    open();
+
+                    return _ipcService.getResultKeys(ip);
+                }
+                catch (Exception e)
+                {
+                    MyLog.writeLog("IPCClient.getResultKeys", e.Message);
+                    abort();
+                    ++count;
+                    continue;
+                }
+            }
+
+            return new List<string>();
+        }
+
+        public List<string> getScheduledTaskKeys()
+        {
+            int count = 0;
+            while (count < 3)
+            {
+                try
+                {
+                    open();
+
+                    return _ipcService.getScheduledTaskKeys();
+                }
+                catch (Exception e)
+                {
+                    MyLog.writeLog("IPCClient.getScheduledTaskKeys", e.Message);
+                    abort();
+                    ++count;
+                    continue;
+                }
+            }
+
+            return new List<string>();
+        }
+
+        public string getWorkerTaskCount()
+        {
+            string _return = "-1;-1;-1";
+            int count = 0;
+            while (count < 3)
+            {
+                try
+                {
+                    open();
+
+                    _return = _ipcService.getWorkerTaskCount();
+                }
+                catch (Exception e)
+                {
+                    abort();
+                    _return = e.Message;
+                    ++count;
+                    continue;
+                }
+                break;
+            }
+
+            return _return;
+        }
+
+        public string getActions(string ip)
+        {
+            string _return = "";
+            int count = 0;
+            while (count < 3)
+            {
+                try
+                {
+                    open();
+
+                    _return = _ipcService.getActions(ip);
+                }
+                catch (Exception e)
+                {
+                    MyLog.writeLog("IPCClient.getActions", e.Message);
+                    abort();
+                    _return = "";
+                    ++count;
+                    continue;
+                }
+                break;
+            }
+
+            return _return;
+        }
+
+        public string getResult(string ip, string key)
+        {
+            SELLEZOResult _return = new SELLEZOResult();
+            _return.state = 0;
+            _return.code = 0;
+            JavaScriptSerializer jsonSerializer = new JavaScriptSerializer() { MaxJsonLength = Int32.MaxValue };
+            string result = jsonSerializer.Serialize(_return);
+
+            int count = 0;
+            while (count < 3)
+            {
+                try
+                {
+                    open();
+
+                    result = _ipcService.getResult(ip, key);
+                }
+                catch (Exception e)
+                {
+                    MyLog.writeLog("IPCClient.getResult", e.Message);
+                    abort();
+                    ++count;
+                    continue;
+                }
+                break;
+            }
+
+            return result;
+        }
+
+        public int addHost(string key, string ip)
+        {
+            int _return = -1;
+            int count = 0;
+            while (count < 3)
+            {
+                try
+                {
+                    open();
+
+                    _return = _ipcService.addHost(key, ip);
+                }
+                catch (Exception e)
+                {
+                    MyLog.writeLog("IPCClient.addHost", e.Message);
+                    abort();
+                    _return = -1;
+                    ++count;
+                    continue;
+                }
+                break;
+            }
+
+            return _return;
+        }
+
+        public string getHosts()
+        {
+            string _return = "";
+            int count = 0;
+            while (count < 3)
+            {
+                try
+                {
+                    open();
+
+                    _return = _ipcService.getHosts();
+                }
+                catch (Exception e)
+                {
+                    MyLog.writeLog("IPCClient.getHosts", e.Message);
+                    abort();
+                    _return = "";
+                    ++count;
+                    continue;
+                }
+                break;
+            }
+
+            return _return;
+        }
+
+        public int removeHost(string key)
+        {
+            int _return = -1;
+            int count = 0;
+            while (count < 3)
+            {
+                try
+                {
+                    open();
+
+                    _return = _ipcService.removeHost(key);
+                }
+                catch (Exception e)
+                {
+                    MyLog.writeLog("IPCClient.removeHost", e.Message);
+                    abort();
+                    _return = -1;
+                    ++count;
+                    continue;
+                }
+                break;
+            }
+
+            return _return;
+        }
+
+        public int addDiscovery(string param)
+        {
+            int _return = -1;
+            int count = 0;
+            while (count < 3)
+            {
+                try
+                {
+                    open();
+
+                    _return = _ipcService.addDiscovery(param);
+                }
+                catch (Exception e)
+                {
+                    MyLog.writeLog("IPCClient.addDiscovery", e.Message);
+                    abort();
+                    _return = -1;
+                    ++count;
+                    continue;
+                }
+                break;
+            }
+
+            return _return;
+        }
+
+        public int updDiscovery(string key, string param)
+        {
+            int _return = -1;
+            int count = 0;
+            while (count < 3)
+            {
+                try
+                {
+                    open();
+
+                    _return = _ipcService.updDiscovery(key, param);
+                }
+                catch (Exception e)
+                {
+                    MyLog.writeLog("IPCClient.updDiscovery", e.Message);
+                    abort();
+                    _return = -1;
+                    ++count;
+                    continue;
+                }
+                break;
+            }
+
+            return _return;
+        }
+
+        public int delDiscovery(string key)
+        {
+            int _return = -1;
+            int count = 0;
+            while (count < 3)
+            {
+                try
+                {
+                    open();
+
+                    _return = _ipcService.delDiscovery(key);
+                }
+                catch (Exception e)
+                {
+                    MyLog.writeLog("IPCClient.delDiscovery", e.Message);
+                    abort();
+                    _return = -1;
+                    ++count;
+                    continue;
+                }
+                break;
+            }
+
+            return _return;
+        }
+
+        public string getDiscoveries()
+        {
+            string _return = "";
+            int count = 0;
+            while (count < 3)
+            {
+                try
+                {
+                    open();
+
+                    _return = _ipcService.getDiscoveries();
+                }
+                catch (Exception e)
+                {
+                    abort();
+                    _return = e.Message;
+                    ++count;
+                    continue;
+                }
+                break;
+            }
+
+            return _return;
+        }
+
+        public Dictionary<string, string> getDiscoveryResult(string key)
+        {
+            int count = 0;
+            while (count < 3)
+            {
+                try
+                {
+                    open();
+
+                    return _ipcService.getDiscoveryResult(key);
+                }
+                catch (Exception e)
+                {
+                    MyLog.writeLog("IPCClient.getDiscoveryResult", e.Message);
+                    abort();
+                    ++count;
+                    continue;
+                }
+            }
+
+            return new Dictionary<string, string>();
+        }
+
+        public string getCredentialNames()
+        {
+            string _return = "unknown";
+
+            int count = 0;
+            while (count < 3)
+            {
+                try
+                {
+                    open();
+
+                    _return = _ipcService.getCredentialNames();
+                }
+                catch (Exception e)
+                {
+                    MyLog.writeLog("IPCClient.getCredentialNames", e.Message);
+                    abort();
+                    ++count;
+                    continue;
+                }
+                break;
+            }
+
+            return _return;
+        }
+
+        public int addCredential(string credentialName, string credentialDesc, string username, string password)
+        {
+            int _return = -1;
+            int count = 0;
+            while (count < 3)
+            {
+                try
+                {
+                    open();
+
+                    _return = _ipcService.addCredential(credentialName, credentialDesc, username, password);
+                }
+                catch (Exception e)
+                {
+                    MyLog.writeLog("IPCClient.addCredential", e.Message);
+                    abort();
+                    _return = -1;
+                    ++count;
+                    continue;
+                }
+                break;
+            }
+
+            return _return;            
+        }
+
+        public int updCredential(string credentialName, string credentialDesc, string old_username, string old_password, string username, string password)
+        {
+            int _return = -1;
+            int count = 0;
+            while (count < 3)
+            {
+                try
+                {
+                    open();
+
+                    _return = _ipcService.updCredential(credentialName, credentialDesc, old_username, old_password, username, password);
+                }
+                catch (Exception e)
+                {
+                    MyLog.writeLog("IPCClient.updCredential", e.Message);
+                    abort();
+                    _return = -1;
+                    ++count;
+                    continue;
+                }
+                break;
+            }
+
+            return _return;
+        }
+
+        public int delCredential(string credentialName, string old_username, string old_password)
+        {
+            int _return = -1;
+            int count = 0;
+            while (count < 3)
+            {
+                try
+                {
+                    open();
+
+                    _return = _ipcService.delCredential(credentialName, old_username, old_password);
+                }
+                catch (Exception e)
+                {
+                    MyLog.writeLog("IPCClient.delCredential", e.Message);
+                    abort();
+                    _return = -1;
+                    ++count;
+                    continue;
+                }
+                break;
+            }
+
+            return _return;
+        }
+    }
+
+    public class FanMode
+    {
+        public string mode;
+        public List<string> options = new List<string>();
+    }
+
+    public class CellRecord
+    {
+        private string _ip;
+        private string _name;
+        private string _value;
+
+        public string ip
+        {
+            get { return _ip; }
+        }
+
+        public string name
+        {
+            get { return _name; }
+        }
+
+        public string value
+        {
+            get { return _value; }
+        }
+
+        public CellRecord(string ip, string name, string value)
+        {
+            _ip = ip;
+            _name = name;
+            _value = value;
+        }
+    }
+
+    public class State
+    {
+        private string _ip;
+        private string _status;
+        private string _health;
+        private string _message;
+
+        public string ip
+        {
+            get { return _ip; }
+        }
+
+        public string status
+        {
+            get { return _status; }
+        }
+
+        public string health
+        {
+            get { return _health; }
+        }
+
+        public string message
+        {
+            get { return _message; }
+        }
+
+        public State(string ip, string status, string health, string message)
+        {
+            _ip = ip;
+            _status = status;
+            _health = health;
+            _message = message + " " + string.Format("{0:yyyy/MM/dd [HH:mm:ss]}", DateTime.UtcNow);
+        }
+    }
+
+    public class Asset
+    {
+        private readonly string _uid;
+        private readonly State _state;
+        private readonly string _hostname;
+        private readonly string _systemSKU;
+        private readonly string _productKeys;
+        private readonly string _ip;
+        private readonly string _intrusion;
+
+        public string uid { get { return _uid; } }
+        public State state { get { return _state; } }
+        public string hostname { get { return _hostname; } }
+        public string systemSKU { get { return _systemSKU; } }
+        public string productKeys { get { return _productKeys; } }
+        public string ip { get { return _ip; } }
+        public string intrusion { get { return _intrusion; } }
+
+        public Asset(string ip, State state, string hostname, string systemSKU, string productKeys, string uid, string intrusion)
+        {
+            _state = state;
+            _hostname = hostname;
+            _ip = ip;
+            _systemSKU = systemSKU;
+            _productKeys = productKeys;
+            _uid = uid;
+            _intrusion = intrusion;
+        }
+    }
+
+    public class rfResource
+    {
+        string _namespace = "";
+        string _version = "";
+        string _typename = "";
+
+        bool _versioned = false;
+        public List<string> links = null;
+        public Dictionary<string, string> acts = null;
+
+        public string oid;
+        public Thread proc = null;
+        public SELLEZOResult result = null;
+
+        bool versioned
+        {
+            get { return _versioned; }
+        }
+
+        public string Namespace
+        {
+            get
+            {
+                if (!versioned)
+                    return _namespace;
+                return _namespace + "." + _version;
+            }
+        }
+
+        public string NamespaceUnversioned
+        {
+            get { return _namespace; }
+        }
+
+        public string Typename
+        {
+            get { return _typename; }
+        }
+
+        public string otype
+        {
+            get { return versioned ? _namespace + "." + _version + "." + _typename : _namespace + "." + _typename; }
+            set
+            {
+                string[] s = value.Split('.');
+
+                if (s.Length == 3)
+                {
+                    _namespace = s[0];
+                    _version = s[1];
+                    _typename = s[2];
+                    _versioned = true;
+                }
+                else if (s.Length == 2)
+                {
+                    _namespace = s[0];
+                    _version = "";
+                    _typename = s[1];
+                    _versioned = false;
+                }
+                else
+                {
+                    _namespace = value;
+                    _version = "";
+                    _typename = "";
+                    _versioned = false;
+                }
+            }
+        }
+
+        public string otypeUnversioned
+        {
+            get { return _namespace + "." + _typename; }
+        }
+    }
+}
