@@ -1,4 +1,3 @@
-using com.Eldeto.RedfishAPI;
 using System;
 using System.Net;
 using System.Net.NetworkInformation;

@@ -1,5 +1,4 @@
 using com.Eldeto.Log;
-using com.Eldeto.RedfishAPI;
 using com.Eldeto.Utilities;
 using System;
 using System.Diagnostics;

@@ -43,43 +43,49 @@ namespace JalbeZa
             onLogMessage("OnStart " + DateTime.UtcNow.ToString());
             try
             {
-                NetNamedPipeBinding binding = new NetNamedPipeBinding()
-                {
-                    MaxReceivedMessageSize = 512000,
-                    ReaderQuotas = new XmlDictionaryReaderQuotas() { MaxStringContentLength = 256000 }
-                };
-                ipcServer = new ServiceHost(typeof(IPCServiceImpl), new Uri[] { new Uri("net.pipe://localhost") });
-                ipcServer.AddServiceEndpoint(typeof(IPCService), binding, "EldetoRedfishConnector");
-                ipcServer.Open();
-
-                if (!int.TryParse(MyLog.ReadIni("RPC", "enable"), out rpc_enable))
-                    rpc_enable = 0;
-                if (rpc_enable != 1)
-                    rpc_enable = 0;
-                if (rpc_enable == 1)
-                {
-                    rpc_address = MyLog.ReadIni("RPC", "address");
-                    if (rpc_address.Equals(""))
-                        rpc_address = "localhost";
-                    rpc_port = MyLog.ReadIni("RPC", "port");
-                    if (rpc_port.Equals(""))
-                        rpc_port = "3721";
-                    onLogMessage("Start RPC " + rpc_address + ":" + rpc_port);
-                    NetTcpBinding tcpBinding = new NetTcpBinding()
-                    {
-                        MaxReceivedMessageSize = 512000,
-                        ReaderQuotas = new XmlDictionaryReaderQuotas() { MaxStringContentLength = 256000 }
-                    };
-                    rpcServer = new ServiceHost(typeof(IPCServiceImpl), new Uri[] { new Uri("net.tcp://" + rpc_address + ":" + rpc_port) });
-                    rpcServer.AddServiceEndpoint(typeof(IPCService), tcpBinding, "EldetoRedfishConnector");
-                    rpcServer.Open();
-                }
+                openEndpoints();
                 SELLEZOCfgManager.load();
                 SELLEZOQueue.start();
             }
             catch (Exception e)
             {
                 onLogMessage("OnStart Exception " + e.Message);
+            }
+        }
+
+        //-- a closed ServiceHost cannot be opened again: OnStart and OnContinue open new ones
+        private void openEndpoints()
+        {
+            NetNamedPipeBinding binding = new NetNamedPipeBinding()
+            {
+                MaxReceivedMessageSize = 512000,
+                ReaderQuotas = new XmlDictionaryReaderQuotas() { MaxStringContentLength = 256000 }
+            };
+            ipcServer = new ServiceHost(typeof(IPCServiceImpl), new Uri[] { new Uri("net.pipe://localhost") });
+            ipcServer.AddServiceEndpoint(typeof(IPCService), binding, "EldetoRedfishConnector");
+            ipcServer.Open();
+
+            if (!int.TryParse(MyLog.ReadIni("RPC", "enable"), out rpc_enable))
+                rpc_enable = 0;
+            if (rpc_enable != 1)
+                rpc_enable = 0;
+            if (rpc_enable == 1)
+            {
+                rpc_address = MyLog.ReadIni("RPC", "address");
+                if (rpc_address.Equals(""))
+                    rpc_address = "localhost";
+                rpc_port = MyLog.ReadIni("RPC", "port");
+                if (rpc_port.Equals(""))
+                    rpc_port = "3721";
+                onLogMessage("Start RPC " + rpc_address + ":" + rpc_port);
+                NetTcpBinding tcpBinding = new NetTcpBinding()
+                {
+                    MaxReceivedMessageSize = 512000,
+                    ReaderQuotas = new XmlDictionaryReaderQuotas() { MaxStringContentLength = 256000 }
+                };
+                rpcServer = new ServiceHost(typeof(IPCServiceImpl), new Uri[] { new Uri("net.tcp://" + rpc_address + ":" + rpc_port) });
+                rpcServer.AddServiceEndpoint(typeof(IPCService), tcpBinding, "EldetoRedfishConnector");
+                rpcServer.Open();
             }
         }
 
@@ -107,11 +113,7 @@ namespace JalbeZa
             onLogMessage("OnContinue " + DateTime.UtcNow.ToString());
             try
             {
-                ipcServer.Open();
-                if (rpc_enable == 1)
-                {
-                    rpcServer.Open();
-                }
+                openEndpoints();
             }
             catch (Exception e)
             {

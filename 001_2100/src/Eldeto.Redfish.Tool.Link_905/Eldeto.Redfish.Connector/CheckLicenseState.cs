@@ -1,4 +1,3 @@
-using Eldeto.Sellezo;
 using System;
 using System.Linq;
 using System.Web.Script.Serialization;

@@ -1,0 +1,30 @@
+using System;
+using Eldeto.Redfish.Connector;
+using Xunit;
+
+namespace Connector.Tests
+{
+    public class ServiceTests
+    {
+        [Fact]
+        public void StartPausesContinuesAnswersOverTcpAndStops()
+        {
+            using (ServiceRun svc = new ServiceRun())
+            {
+                svc.signal("USR1");
+                ServiceRun.waitFor(() => svc.log.Contains("OnPause"));
+                ServiceRun.waitClosed();
+                svc.signal("USR2");
+                ServiceRun.waitFor(() => svc.log.Contains("OnContinue"));
+                ServiceRun.waitOpen();
+
+                IPCService ipc = svc.client();
+                Assert.Equal("[]", ipc.getHosts());
+                Assert.Equal("4;0;0;0", ipc.getWorkerTaskCount());
+                svc.signal("TERM");
+                ServiceRun.waitFor(() => svc.log.Contains("OnStop"));
+                Assert.DoesNotContain("Exception", svc.log);
+            }
+        }
+    }
+}
