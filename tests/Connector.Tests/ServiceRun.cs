@@ -15,6 +15,7 @@ namespace Connector.Tests
     public class ServiceRun : IDisposable, IPCServiceCallback
     {
         public string dir;
+        public bool keep = false;       //-- leave the folder for a next run
         Process process;
         DuplexChannelFactory<IPCService> factory;
 
@@ -97,7 +98,8 @@ namespace Connector.Tests
                 signal("TERM");
                 process.WaitForExit(10000);
             }
-            Directory.Delete(dir, true);
+            if (!keep)
+                Directory.Delete(dir, true);
         }
     }
 }

@@ -53,6 +53,11 @@ namespace Eldeto.Redfish.Connector
 
         public static void start()
         {
+            //-- the workers' HTTP requests wait on pool threads, which the open IPC channels hold too
+            int minWorkers, minIO;
+            ThreadPool.GetMinThreads(out minWorkers, out minIO);
+            ThreadPool.SetMinThreads(Math.Max(minWorkers, 8 * WORKERS), minIO);
+
             mut.WaitOne();
             try
             {
