@@ -728,6 +728,11 @@ namespace ObreNia
 
     public class State
     {
+        public enum enumSensorState
+        {
+            RESPONSE_SUCCESS = 2    //-- a command that ended Done
+        }
+
         private string _ip;
         private string _status;
         private string _health;

@@ -10,6 +10,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using com.Eldeto.Log;
+using Eldeto.Redfish.Connector;
 using JsonObject = com.Eldeto.JsonObject;
 
 namespace ObreNia

@@ -12,6 +12,7 @@ using com.Eldeto.JsonObject;
 using System.Text.RegularExpressions;
 using System.Collections;
 using com.Eldeto.Log;
+using Eldeto.Redfish.Connector;
 using System.Web.Script.Serialization;
 
 namespace ObreNia

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 
 using com.Eldeto.Log;
+using Eldeto.Redfish.Connector;
 
 using System.Web.Script.Serialization;
 

@@ -1,0 +1,39 @@
+using ObreNia;
+using Xunit;
+
+namespace ObreNia.Tests
+{
+    public class PluginTests
+    {
+        [Fact]
+        public void BoardModelAndFirmwareTypeLookups()
+        {
+            Assert.Equal("X14SDV-20C-SP3F", IPMIOEMCommand.getBoardModel("1D88"));
+            Assert.Equal("X7DB8", IPMIOEMCommand.getBoardModel("8080"));
+            Assert.Equal("N/A", IPMIOEMCommand.getBoardModel("FFFF"));
+            Assert.Equal("N/A", IPMIOEMCommand.getBoardModel("N/A"));
+
+            Assert.Equal("AMD H12", IPMIOEMCommand.getFWType("50504849-0000-0000-0000-000000000000"));
+            Assert.Equal("IPMI", IPMIOEMCommand.getFWType("12345678-0000-0000-0000-000000000000"));
+            Assert.Equal("IPMI", IPMIOEMCommand.getFWType("N/A"));
+        }
+
+        [Fact]
+        public void HomePageInlinesEveryViewOnceWithBootstrapAndJQuery()
+        {
+            string html = new HomePage("MainPage").getHtml();
+            string[] names = typeof(HomePage).Assembly.GetManifestResourceNames();
+            foreach (string view in new[] { "COMMON.css", "ASSETLIST.css", "TABLIST.css", "COMMON.js", "ASSETLIST.js", "FRU.js", "COMINFO.js",
+                "PSS.js", "TABLIST.js", "SENSOR.js", "HEL.js", "MEL.js", "DISCOVERY.js" })
+            {
+                Assert.Single(names, n => n.EndsWith(view));
+            }
+            Assert.Contains("function ASSETLIST(target, name)", html);
+            Assert.Contains("function DISCOVERY(modalId)", html);
+            Assert.Contains("jQuery v1.12.4", html);
+            Assert.Contains("<style>/*!\n * Bootstrap v3.4.1", html);
+            Assert.Contains("<script>/*!\n * Bootstrap v3.4.1", html);
+            Assert.True(html.IndexOf("jQuery v1.12.4") < html.IndexOf("function ASSETLIST("));
+        }
+    }
+}
