@@ -136,7 +136,7 @@ namespace ObreNia
                         break;
                     case "resolveIP":
                         if (Utility.getInterfaceType((string)param["ip"]) == "v6")
-                            retval = string.Format("[{0}]", (object)param["ip"]);
+                            retval = string.Format("[{0}]", (string)param["ip"]);
                         else
                             retval = (string)param["ip"];
                         string url = "https://" + retval;
@@ -225,6 +225,11 @@ namespace ObreNia
                             string name = (string)param["ip"];
                             instance.ipcClient.removeHost(connection);
                             instance.assetList.removeHost(connection);
+                            if (connection.Equals(selectedIP))
+                            {
+                                selectedIP = "";
+                                instance.detailsTab.runJS("runJS", "$('#" + instance.detailsTab.target + "').hide();");
+                            }
                             break;
                         }
 

@@ -16,7 +16,7 @@ DISCOVERY.prototype.render = function () {
         '<label class="radio-inline"><input type="radio" name="disc-mode" value="single" checked> Single</label>' +
         '<label class="radio-inline"><input type="radio" name="disc-mode" value="range"> Range</label></div></div>' +
         '<div class="form-group"><label class="col-sm-3 control-label">IP</label><div class="col-sm-6"><input class="form-control input-sm disc-ip"></div>' +
-        '<div class="col-sm-3"><input class="form-control input-sm disc-to" placeholder="to" disabled></div></div>' +
+        '<div class="col-sm-3"><input class="form-control input-sm disc-to" placeholder="to (last number)" disabled></div></div>' +
         '<div class="form-group"><label class="col-sm-3 control-label">Credential</label><div class="col-sm-9"><select class="form-control input-sm disc-credential"></select></div></div>' +
         '<button class="btn btn-primary btn-sm disc-go">Search</button></form>' +
         '<div class="disc-results"></div>' +
@@ -27,9 +27,9 @@ DISCOVERY.prototype.render = function () {
         '<input class="form-control input-sm cred-old-password" type="password" placeholder="old password"> ' +
         '<input class="form-control input-sm cred-username" placeholder="user name"> ' +
         '<input class="form-control input-sm cred-password" type="password" placeholder="password"> ' +
-        '<button class="btn btn-default btn-sm cred-add">Add</button> ' +
-        '<button class="btn btn-default btn-sm cred-upd">Update</button> ' +
-        '<button class="btn btn-default btn-sm cred-del">Delete</button></form>');
+        '<button type="button" class="btn btn-default btn-sm cred-add">Add</button> ' +
+        '<button type="button" class="btn btn-default btn-sm cred-upd">Update</button> ' +
+        '<button type="button" class="btn btn-default btn-sm cred-del">Delete</button></form>');
     this.find('.modal-footer').html('<button type="button" class="btn btn-default btn-sm" data-dismiss="modal">Close</button>');
     this.loadCredentials();
 
@@ -93,10 +93,11 @@ DISCOVERY.prototype.poll = function () {
     var self = this;
     var results = callCSJson('discoveryResult', {}) || [];
     var pending = false;
+    var checked = this.find('.disc-check:checked').map(function () { return $(this).val(); }).get();
     var html = '<table class="table table-condensed"><thead><tr><th></th><th>IP</th><th>State</th><th>Message</th></tr></thead><tbody>';
     for (var i = 0; i < results.length; i++) {
         pending = pending || results[i].state === 1;
-        html += '<tr><td><input type="checkbox" class="disc-check" value="' + escapeHtml(results[i].ip) + '"' + (results[i].state === 1 ? ' disabled' : '') + '></td>' +
+        html += '<tr><td><input type="checkbox" class="disc-check" value="' + escapeHtml(results[i].ip) + '"' + (results[i].state === 1 ? ' disabled' : '') + ($.inArray(results[i].ip, checked) >= 0 ? ' checked' : '') + '></td>' +
             '<td>' + escapeHtml(results[i].ip) + '</td><td>' + (results[i].state === 1 ? 'Searching' : results[i].state) + '</td>' +
             '<td>' + escapeHtml(results[i].msg) + '</td></tr>';
     }
