@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using Eldeto.Redfish.Connector;
 using JalbeZa;
 using Xunit;
@@ -37,6 +38,16 @@ namespace Connector.Tests
 
                 Dictionary<string, string> single = discover(svc, "{\"mode\":\"single\",\"ip\":\"127.0.0.3\",\"credential\":\"badlab\"}");
                 Assert.Equal("-2;Failed credential check", single.Single(p => p.Key == "127.0.0.3").Value);
+
+                //-- an earlier discovery still answers for its own addresses, with its own credential
+                Assert.Equal("-1;No SFT-DCMS-SINGLE", svc.getDiscoveryResult("127.0.0.2")["127.0.0.2"]);
+                Assert.Equal("lab", SELLEZODiscoveryManager.getDiscoveryCredential("127.0.0.2"));
+
+                //-- a host name that does not resolve answers too
+                Assert.StartsWith("-2;", discover(svc, "{\"mode\":\"single\",\"ip\":\"nosuchbmc.invalid\",\"credential\":\"lab\"}")["nosuchbmc.invalid"]);
+
+                //-- the BMCs' certificates are accepted for each request alone, not for the whole process
+                Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
             }
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using com.Eldeto.Log;
 using com.Eldeto.Utilities;
 using Eldeto.Redfish.Connector;
 using Xunit;
@@ -9,6 +10,26 @@ namespace Connector.Tests
 {
     public class HostTests
     {
+        [Fact]
+        public void CrawlOfAnUnreachableBmcFailsAndKeepsTheLastResources()
+        {
+            const string ip = "127.0.0.5";
+            CredentialManager.addCredential("lab", "", "admin", "secret");
+            string file = Path.Combine(MyLog.InstallPath, "cache\\127_0_0_5.resources");
+            string crawled;
+            using (new Bmc(ip))
+            {
+                Assert.Equal(2, CommmandFactory.GetDEEPCommand(ip, "lab").Execute().state);
+                crawled = File.ReadAllText(file);
+            }
+
+            SELLEZOResult failed = CommmandFactory.GetDEEPCommand(ip, "lab").Execute();
+            Assert.Equal(-1, failed.state);
+            Assert.Contains("127.0.0.5", failed.errorMsg);
+            Assert.Equal(crawled, File.ReadAllText(file));
+            Assert.Null(System.Net.ServicePointManager.ServerCertificateValidationCallback);
+        }
+
         const string IP = "127.0.0.2";
 
         static string hostFile(ServiceRun run)

@@ -1,4 +1,6 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
 using Eldeto.Redfish.Connector;
 using Xunit;
 
@@ -24,6 +26,24 @@ namespace Connector.Tests
                 svc.signal("TERM");
                 ServiceRun.waitFor(() => svc.log.Contains("OnStop"));
                 Assert.DoesNotContain("Exception", svc.log);
+            }
+        }
+
+        [Fact]
+        public void TakenPortStillLoadsAndStartsTheQueueAndContinueOpensTheEndpoint()
+        {
+            TcpListener taken = new TcpListener(IPAddress.Loopback, 3721);
+            taken.Start();
+            using (ServiceRun svc = new ServiceRun())
+            {
+                Assert.Contains("OnStart Exception", svc.log);
+                taken.Stop();
+                svc.signal("USR1");
+                ServiceRun.waitFor(() => svc.log.Contains("OnPause"));
+                svc.signal("USR2");
+                ServiceRun.waitFor(() => svc.log.Contains("OnContinue"));
+                ServiceRun.waitOpen();
+                Assert.Equal("4;0;0;0", svc.client().getWorkerTaskCount());
             }
         }
     }

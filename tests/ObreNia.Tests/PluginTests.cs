@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using com.Eldeto.JsonObject;
 using ObreNia;
 using Xunit;
 
@@ -16,6 +18,15 @@ namespace ObreNia.Tests
             Assert.Equal("AMD H12", IPMIOEMCommand.getFWType("50504849-0000-0000-0000-000000000000"));
             Assert.Equal("IPMI", IPMIOEMCommand.getFWType("12345678-0000-0000-0000-000000000000"));
             Assert.Equal("IPMI", IPMIOEMCommand.getFWType("N/A"));
+        }
+
+        [Fact]
+        public void ChainedJsonLookupOfAMissingKeyANullOrAStringAnswersTheMarker()
+        {
+            JsonObject record = new JsonObject(new Dictionary<string, object> { { "Status", null }, { "Name", "VBAT" } });
+            Assert.Equal("N/A", (string)record["Thresholds"]["LowerCritical"]);
+            Assert.Equal("N/A", (string)record["Status"]["State"]);
+            Assert.Equal("N/A", (string)record["Name"]["State"]);
         }
 
         [Fact]

@@ -302,7 +302,7 @@ namespace com.Eldeto.Utilities {
             }
 
             byte[] decryptedBytes = AES_Decrypt(bytesToBeDecrypted, newPasswordBytes);
-            content = Encoding.Default.GetString(decryptedBytes);
+            content = Encoding.UTF8.GetString(decryptedBytes);
         }
 
         public static void LoadFileAndDecrypt(string file, out MemoryStream content)

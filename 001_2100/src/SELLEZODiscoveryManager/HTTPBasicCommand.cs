@@ -186,8 +186,8 @@ namespace Eldeto.Redfish.Connector
                     string result = "";
 
                     ServicePointManager.Expect100Continue = false;
-                    ServicePointManager.ServerCertificateValidationCallback += delegate (object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors sslPolicyErrors) { return true; };
                     var request = (HttpWebRequest)WebRequest.Create(Utility.validateURL(url));
+                    request.ServerCertificateValidationCallback = delegate (object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors sslPolicyErrors) { return true; };
                     request.Method= _method;
                     request.KeepAlive = false;
                     request.UserAgent = "Mozilla/4.0";
@@ -280,6 +280,7 @@ namespace Eldeto.Redfish.Connector
                         var resp = (HttpWebResponse)e.Response;
                         _ret.errorMsg = url + " " + e.Message;
                         SaveErrorFile(url, _ret.errorMsg, "WebException_" + ((int)resp.StatusCode).ToString());
+                        resp.Close();
 
                     }
                     else

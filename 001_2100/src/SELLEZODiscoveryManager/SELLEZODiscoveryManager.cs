@@ -11,7 +11,7 @@ namespace Eldeto.Redfish.Connector
     class SELLEZODiscoveryManager
     {
         private static Mutex mut = new Mutex();
-        private Dictionary<string, SELLEZODiscovery> _list = new Dictionary<string, SELLEZODiscovery>();
+        private static Dictionary<string, SELLEZODiscovery> _list = new Dictionary<string, SELLEZODiscovery>();
 
         private static SELLEZODiscovery disc;
         public static void addDiscovery(string param)
@@ -20,6 +20,8 @@ namespace Eldeto.Redfish.Connector
             try
             {
                 disc= new SELLEZODiscovery(param);
+                foreach (string ip in disc.results.Keys)
+                    _list[ip] = disc;
                 disc.run();
             }
             finally
@@ -32,7 +34,7 @@ namespace Eldeto.Redfish.Connector
             mut.WaitOne();
             try
             {
-                return disc.credential;
+                return _list.ContainsKey(key) ? _list[key].credential : disc.credential;
             }
             finally
             {
@@ -46,6 +48,8 @@ namespace Eldeto.Redfish.Connector
             mut.WaitOne();
             try
             {
+                if (_list.ContainsKey(key))
+                    return _list[key].results;
                 if (disc == null)
                     return new Dictionary<string, string>();
                 else

@@ -43,9 +43,9 @@ namespace JalbeZa
             onLogMessage("OnStart " + DateTime.UtcNow.ToString());
             try
             {
-                openEndpoints();
                 SELLEZOCfgManager.load();
                 SELLEZOQueue.start();
+                openEndpoints();
             }
             catch (Exception e)
             {
@@ -580,8 +580,10 @@ namespace JalbeZa
                                                                         r.Interface = record["Oem"]["Eldeto"]["Interface"];
                                                                         r.User = record["Oem"]["Eldeto"]["User"];
                                                                         r.Source = record["Oem"]["Eldeto"]["Source"];
-                                                                        r.Source = record["Oem"]["Eldeto"]["IPAddress"];
-                                                                        r.Severity = record["Oem"]["Eldeto"]["Severity"];
+                                                                        if (record["Oem"]["Eldeto"].ContainsKey("IPAddress"))
+                                                                            r.Source = record["Oem"]["Eldeto"]["IPAddress"];
+                                                                        if (record["Oem"]["Eldeto"].ContainsKey("Severity"))
+                                                                            r.Severity = record["Oem"]["Eldeto"]["Severity"];
                                                                     }
                                                                 }
                                                                 // fix old bug
@@ -591,7 +593,8 @@ namespace JalbeZa
                                                                     r.Interface = record["Interface"];
                                                                     r.User = record["User"];
                                                                     r.Source = record["Source"];
-                                                                    r.Source = record["IPAddress"];
+                                                                    if (record.ContainsKey("IPAddress"))
+                                                                        r.Source = record["IPAddress"];
                                                                 }
                                                                 t.records.Add(r);
                                                                 break;

@@ -837,8 +837,8 @@ namespace ObreNia
                                         power.HighNR = "N/A";
                                         power.LowCT = "N/A";
                                         power.HighCT = "N/A";
+                                        sensorTable.sensors.Add(power);
                                     }
-                                    sensorTable.sensors.Add(power);
                                     continue;
                                 }                                
                                 power.SensorCategory = 2;

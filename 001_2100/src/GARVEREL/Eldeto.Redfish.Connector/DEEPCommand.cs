@@ -291,8 +291,8 @@ namespace Eldeto.Redfish.Connector
                 {
                     jsonstr = "";
                     System.Net.ServicePointManager.Expect100Continue = false;
-                    ServicePointManager.ServerCertificateValidationCallback += (sender, cert, chain, sslPolicyErrors) => true;
                     var request = (HttpWebRequest)WebRequest.Create(prefix);
+                    request.ServerCertificateValidationCallback = (sender, cert, chain, sslPolicyErrors) => true;
                     request.Method = "GET";
                     request.KeepAlive = false;
                     request.UserAgent = "Mozilla/4.0";
@@ -352,20 +352,22 @@ namespace Eldeto.Redfish.Connector
                 {
                     if (e.Status == WebExceptionStatus.ProtocolError && e.Response != null)
                     {
-                        var resp = (HttpWebResponse)e.Response;
-                        res.otype = "WebException." + resp.StatusCode.ToString() + "." + e.Message;
-                        _ret.errorMsg = prefix + " " + e.Message;
-
-                        var lastc = prefix[prefix.Length - 1].ToString();
-                        if (lastc != "/")
+                        using (var resp = (HttpWebResponse)e.Response)
                         {
-                            prefix += "/";
-                        }
-                        SaveErrorFile(prefix, _ret.errorMsg, "WebException_" + ((int)resp.StatusCode));
+                            res.otype = "WebException." + resp.StatusCode.ToString() + "." + e.Message;
+                            _ret.errorMsg = prefix + " " + e.Message;
 
-                        if ((int)resp.StatusCode >= 400 && (int)resp.StatusCode < 500)
-                        {
-                            break;
+                            var lastc = prefix[prefix.Length - 1].ToString();
+                            if (lastc != "/")
+                            {
+                                prefix += "/";
+                            }
+                            SaveErrorFile(prefix, _ret.errorMsg, "WebException_" + ((int)resp.StatusCode));
+
+                            if ((int)resp.StatusCode >= 400 && (int)resp.StatusCode < 500)
+                            {
+                                break;
+                            }
                         }
                     }
                     else
@@ -425,7 +427,7 @@ namespace Eldeto.Redfish.Connector
 
             SaveCacheFile(prefix, debugMsg);
 
-            return (!res.otype.Equals("N/A")) ? true : false;
+            return (retState == 2 && !res.otype.Equals("N/A")) ? true : false;
         }
 
 
@@ -459,7 +461,8 @@ namespace Eldeto.Redfish.Connector
                         ores.acts = new Dictionary<string, string>();
                         ores.oid = oid;
                         _resources.Add(ores.oid, ores);
-                        discoverURI(ores);
+                        if (!discoverURI(ores) && oid.Equals(_root))
+                            throw new Exception(_ret.errorMsg);
                     }
                 }
 

@@ -256,7 +256,7 @@ namespace com.Eldeto.Utilities
                 return;
             }
             byte[] decryptedString = AES_Decrypt(bytesToBeDecrypted, passwordBytes);
-            content = Encoding.Default.GetString(decryptedString);
+            content = Encoding.UTF8.GetString(decryptedString);
         }
 
         public static void LoadFileAndDecrypt(string file, out MemoryStream content)

@@ -70,7 +70,7 @@ namespace com.Eldeto.JsonObject
         {
             get
             {
-                if (!drecord.ContainsKey(key))
+                if (!ContainsKey(key))
                 {
                     return new JsonObject(KEY_NOT_SUPPORT);
                 }

@@ -96,7 +96,8 @@ namespace ObreNia
                 _prevSelectedIP = _selectedIP;
                 _colIndex = newColIndex;
                 _tabIndex = newTabIndex;
-                hosts[_selectedIP].setRefreshing(true, _colIndex, _tabIndex);
+                if (hosts.ContainsKey(_selectedIP))
+                    hosts[_selectedIP].setRefreshing(true, _colIndex, _tabIndex);
             }
             finally
             {

@@ -146,6 +146,7 @@ namespace Eldeto.Redfish.Connector
             if (rss.Count == 0)
             {
                 _host.alerts.add("Cold reset failed. (Reset action not found)");
+                _host.ChangeState(new MonitoringState());
                 return;
             }
 

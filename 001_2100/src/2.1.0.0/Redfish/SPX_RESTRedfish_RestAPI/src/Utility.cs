@@ -65,7 +65,14 @@ namespace Eldeto.Redfish.Connector
             IPAddress[] ips;
 
             // Get the IP  
-            ips = Dns.GetHostAddresses(HostName);
+            try
+            {
+                ips = Dns.GetHostAddresses(HostName);
+            }
+            catch (SocketException)
+            {
+                return "";
+            }
 
             foreach (IPAddress ip in ips.Where(ip => ip.AddressFamily == AddressFamily.InterNetwork))
             {

@@ -95,7 +95,7 @@ namespace com.Eldeto.JsonObject
             get
             {
                 //檢查key是否存在
-                if (!drecord.ContainsKey(key))
+                if (!ContainsKey(key))
                     return new JsonObject(KEY_NOT_SUPPORT);
 
                 return new JsonObject(drecord[key]);
