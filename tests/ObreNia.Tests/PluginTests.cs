@@ -30,6 +30,19 @@ namespace ObreNia.Tests
         }
 
         [Fact]
+        public void TabChangeAfterTheSelectedHostIsRemovedKeepsTheListWorking()
+        {
+            List<string> scripts = new List<string>();
+            ModAssetList assetList = new ModAssetList((func, script) => { scripts.Add(script); return "1"; }, "assetlist", "assetList");
+            Assert.True(assetList.addHost("127.0.0.2", "127.0.0.2"));
+            assetList.setRefreshing("127.0.0.2", 1, -1);
+            assetList.removeHost("127.0.0.2");
+            assetList.setRefreshing("", -1, 2);
+            Assert.Equal(2, assetList._tabIndex);
+            Assert.Contains("assetList.removeRow('127.0.0.2');", scripts);
+        }
+
+        [Fact]
         public void HomePageInlinesEveryViewOnceWithBootstrapAndJQuery()
         {
             string html = new HomePage("MainPage").getHtml();
