@@ -331,7 +331,7 @@ namespace JalbeZa
                 }
                 catch (Exception e)
                 {
-                    result.state = -1;
+                    result.state = Constants.TASK_EXCEPTION;
                     result.errorMsg = e.Message;
                 }
                 if (re.Length > maxLength)
@@ -410,13 +410,12 @@ namespace JalbeZa
                                     int start_index = (page - 1) * perPage;
                                     int index = 0;
                                     int count = 0;
-                                    string __mark = "";
                                     // firstly , we have to get count
-                                    ICommand cmd = CommmandFactory.HttpGetBasicCommand(ip, host.mel, "#LogEntryCollection.LogEntryCollection", host.cfg.credential, __mark);
-                                    SELLEZOTask task = new SELLEZOTask(cmd, null, 1, -1);
+                                    ICommand cmd = CommmandFactory.HttpGetBasicCommand(ip, host.mel, "#LogEntryCollection.LogEntryCollection", host.cfg.credential, "");
+                                    SELLEZOTask task = new SELLEZOTask(cmd, null, Constants.TASK_PRIORITY_HIGH, -1);
                                     task.maxRetry = 5;
                                     SELLEZOResult result = task.runImm();
-                                    if ((result.state == 2) && (result.code == 200))
+                                    if ((result.state == Constants.TASK_DONE) && (result.code == 200))
                                     {
                                         JsonObject melObj = new JsonObject(serializer.Deserialize<dynamic>(result.data));
                                         t.count = melObj["Members@odata.count"];
@@ -513,12 +512,12 @@ namespace JalbeZa
                                 else
                                 {
                                     ICommand cmd = CommmandFactory.HttpGetBasicCommand(ip, host.mel, "#LogEntryCollection.LogEntryCollection", host.cfg.credential, "");
-                                    SELLEZOTask task = new SELLEZOTask(cmd, null, 1, -1);
+                                    SELLEZOTask task = new SELLEZOTask(cmd, null, Constants.TASK_PRIORITY_HIGH, -1);
                                     task.maxRetry = 5;
                                     SELLEZOResult result = task.runImm();
                                     int start_index = (page - 1) * perPage;
                                     int index = 0;
-                                    if ((result.state == 2) && (result.code == 200))
+                                    if ((result.state == Constants.TASK_DONE) && (result.code == 200))
                                     {
                                         JsonObject melObj = new JsonObject(serializer.Deserialize<dynamic>(result.data));
                                         if (melObj.ContainsKey("Members@odata.count"))
@@ -539,10 +538,10 @@ namespace JalbeZa
                                                 if (row.ContainsKey("@odata.id"))
                                                 {
                                                     ICommand cmd1 = CommmandFactory.HttpGetBasicCommand(ip, row["@odata.id"], "#LogEntry.LogEntry", host.cfg.credential, "");
-                                                    SELLEZOTask task1 = new SELLEZOTask(cmd1, null, 1, -1);
+                                                    SELLEZOTask task1 = new SELLEZOTask(cmd1, null, Constants.TASK_PRIORITY_HIGH, -1);
                                                     task1.maxRetry = 5;
                                                     SELLEZOResult result1 = task1.runImm();
-                                                    if ((result1.state == 2) && (result1.code == 200))
+                                                    if ((result1.state == Constants.TASK_DONE) && (result1.code == 200))
                                                     {
                                                         JsonObject record = new JsonObject(serializer.Deserialize<dynamic>(result1.data));
                                                         string type = getProperty(record, "EntryType", 0);
@@ -654,13 +653,12 @@ namespace JalbeZa
                                     int start_index = (page - 1) * perPage;
                                     int index = 0;
                                     int count = 0;
-                                    string __mark = "";
                                     // firstly , we have to get count
-                                    ICommand cmd = CommmandFactory.HttpGetBasicCommand(ip, host.hel, "#LogEntryCollection.LogEntryCollection", host.cfg.credential, __mark);
-                                    SELLEZOTask task = new SELLEZOTask(cmd, null, 1, -1);
+                                    ICommand cmd = CommmandFactory.HttpGetBasicCommand(ip, host.hel, "#LogEntryCollection.LogEntryCollection", host.cfg.credential, "");
+                                    SELLEZOTask task = new SELLEZOTask(cmd, null, Constants.TASK_PRIORITY_HIGH, -1);
                                     task.maxRetry = 5;
                                     SELLEZOResult result = task.runImm();
-                                    if ((result.state == 2) && (result.code == 200))
+                                    if ((result.state == Constants.TASK_DONE) && (result.code == 200))
                                     {
                                         JsonObject helObj = new JsonObject(serializer.Deserialize<dynamic>(result.data));
                                         if (helObj.ContainsKey("Members@odata.count"))
@@ -731,12 +729,12 @@ namespace JalbeZa
                                 else
                                 {
                                     ICommand cmd = CommmandFactory.HttpGetBasicCommand(ip, host.hel, "#LogEntryCollection.LogEntryCollection", host.cfg.credential, "");
-                                    SELLEZOTask task = new SELLEZOTask(cmd, null, 1, -1);
+                                    SELLEZOTask task = new SELLEZOTask(cmd, null, Constants.TASK_PRIORITY_HIGH, -1);
                                     task.maxRetry = 5;
                                     SELLEZOResult result = task.runImm();
                                     int start_index = (page - 1) * perPage;
                                     int index = 0;
-                                    if ((result.state == 2) && (result.code == 200))
+                                    if ((result.state == Constants.TASK_DONE) && (result.code == 200))
                                     {
                                         JsonObject helObj = new JsonObject(serializer.Deserialize<dynamic>(result.data));
                                         if (helObj.ContainsKey("Members@odata.count"))
@@ -757,10 +755,10 @@ namespace JalbeZa
                                                 if (row.ContainsKey("@odata.id"))
                                                 {
                                                     ICommand cmd1 = CommmandFactory.HttpGetBasicCommand(ip, row["@odata.id"], "#LogEntry.LogEntry", host.cfg.credential, "");
-                                                    SELLEZOTask task1 = new SELLEZOTask(cmd1, null, 1, -1);
+                                                    SELLEZOTask task1 = new SELLEZOTask(cmd1, null, Constants.TASK_PRIORITY_HIGH, -1);
                                                     task1.maxRetry = 5;
                                                     SELLEZOResult result1 = task1.runImm();
-                                                    if ((result1.state == 2) && (result1.code == 200))
+                                                    if ((result1.state == Constants.TASK_DONE) && (result1.code == 200))
                                                     {
                                                         JsonObject record = new JsonObject(serializer.Deserialize<dynamic>(result1.data));
                                                         string type = getProperty(record, "EntryType", 0);
@@ -838,14 +836,14 @@ namespace JalbeZa
                     if (b_add)
                     {
                         SELLEZOCfgManager.save();
-                        return 0;
+                        return Constants.IPC_OK;
                     }
-                    return 3;
+                    return Constants.IPC_DUPLICATE;
                 }
                 else
                 {
                     // no result ,discover first
-                    return 1;
+                    return Constants.IPC_NOT_FOUND;
                 }
             }
 
@@ -859,23 +857,23 @@ namespace JalbeZa
                 SELLEZOCfgManager.del(key);
                 SELLEZOQueue.clearTasks(key);
                 SELLEZOCfgManager.save();
-                return 0;
+                return Constants.IPC_OK;
             }
 
             public int addDiscovery(string param)
             {
                 SELLEZODiscoveryManager.addDiscovery(param);
-                return 0;
+                return Constants.IPC_OK;
             }
 
             public int updDiscovery(string key, string param)
             {
-                return 0;
+                return Constants.IPC_OK;
             }
 
             public int delDiscovery(string key)
             {
-                return 0;
+                return Constants.IPC_OK;
             }
 
             public string getDiscoveries()

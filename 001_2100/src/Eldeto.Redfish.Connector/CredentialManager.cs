@@ -22,7 +22,7 @@ namespace Eldeto.Redfish.Connector
             {
                 if (cred.Username != null && !cred.Username.Equals(""))
                 {
-                    return 3;
+                    return Constants.IPC_DUPLICATE;
                 }
             }
             finally
@@ -48,7 +48,7 @@ namespace Eldeto.Redfish.Connector
             {
                 credential.Dispose();
             }
-            return 0;
+            return Constants.IPC_OK;
         }
 
         public static int updCredential(String name, String desc, string old_username, string old_password, string username, string password)
@@ -58,16 +58,16 @@ namespace Eldeto.Redfish.Connector
             {
                 if (cred.Username == null || cred.Username.Equals(""))
                 {
-                    return 1;
+                    return Constants.IPC_NOT_FOUND;
                 }
-                if (!cred.Username.Equals(old_username)) return 2;
-                if (!com.Eldeto.Utilities.AEScrypto.Decrypt(cred.Password).Equals(old_password)) return 2;
+                if (!cred.Username.Equals(old_username)) return Constants.IPC_WRONG_USN_PSW;
+                if (!com.Eldeto.Utilities.AEScrypto.Decrypt(cred.Password).Equals(old_password)) return Constants.IPC_WRONG_USN_PSW;
 
                 cred.Username = username;
                 cred.Password = com.Eldeto.Utilities.AEScrypto.Encrypt(password);
                 cred.Description = desc;
                 cred.Save();
-                return 0;
+                return Constants.IPC_OK;
             }
             finally
             {
@@ -115,13 +115,13 @@ namespace Eldeto.Redfish.Connector
             {
                 if (cred.Username == null || cred.Username.Equals(""))
                 {
-                    return 1;
+                    return Constants.IPC_NOT_FOUND;
                 }
-                if (!cred.Username.Equals(old_username)) return 2;
-                if (!com.Eldeto.Utilities.AEScrypto.Decrypt(cred.Password).Equals(old_password)) return 2;
+                if (!cred.Username.Equals(old_username)) return Constants.IPC_WRONG_USN_PSW;
+                if (!com.Eldeto.Utilities.AEScrypto.Decrypt(cred.Password).Equals(old_password)) return Constants.IPC_WRONG_USN_PSW;
 
                 cred.Delete();
-                return 0;
+                return Constants.IPC_OK;
             }
             finally
             {

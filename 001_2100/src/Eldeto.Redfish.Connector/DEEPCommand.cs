@@ -37,8 +37,7 @@ namespace Eldeto.Redfish.Connector
         }
         public string key()
         {
-            string sc = ";";
-            return "DEEP" + sc + _ip;
+            return "DEEP" + Constants.CMD_SEP + _ip;
         }
         public string type() { return "DEEP"; }
         public string cmd() { return "DEEP " + _ip; }

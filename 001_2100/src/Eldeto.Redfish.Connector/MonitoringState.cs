@@ -34,7 +34,7 @@ namespace Eldeto.Redfish.Connector
             rfResource res = list[0];
 
             ICommand cmd = CommmandFactory.HttpGetBasicCommand(_host.cfg.connectionString, res.oid, res.otypeUnversioned, _host.cfg.credential);
-            SELLEZOTask task = new SELLEZOTask(cmd, OnResult, 1);
+            SELLEZOTask task = new SELLEZOTask(cmd, OnResult, Constants.TASK_PRIORITY_HIGH);
             SELLEZOQueue.AddTask(task);
         }
 
@@ -168,7 +168,7 @@ namespace Eldeto.Redfish.Connector
                             if (!entry.ContainsKey("Id"))
                             {
                                 ICommand cmd = CommmandFactory.HttpGetBasicCommand(ip, (string)entry["@odata.id"], "#LogEntry.LogEntry", _host.cfg.credential);
-                                SELLEZOTask task = new SELLEZOTask(cmd, OnResult, 1);
+                                SELLEZOTask task = new SELLEZOTask(cmd, OnResult, Constants.TASK_PRIORITY_HIGH);
                                 task.maxRetry = 5;
                                 SELLEZOResult rst = task.runImm();
 

@@ -155,7 +155,7 @@ namespace Eldeto.Redfish.Connector
             
             string jsonString = @"{}";
             ICommand cc = CommmandFactory.HttpPostBasicCommand(_host.cfg.connectionString, rs.oid, rs.otypeUnversioned, jsonString, _host.cfg.credential);
-            SELLEZOTask coldRequestTask = new SELLEZOTask(cc, OnResult, 1);
+            SELLEZOTask coldRequestTask = new SELLEZOTask(cc, OnResult, Constants.TASK_PRIORITY_HIGH);
             SELLEZOQueue.AddTask(coldRequestTask);            
         }
 
@@ -164,17 +164,17 @@ namespace Eldeto.Redfish.Connector
             switch (result.type)
             {
                 case "#Manager.Reset":
-                    if (result.state == 2 && result.code == 200)
+                    if (result.state == Constants.TASK_DONE && result.code == 200)
                     {
                         //-- re-ping
                         rfResource rs = new rfResource();
                         rs.otype = "#ServiceRoot.ServiceRoot";
                         rs.oid = "/redfish/v1";
 
-                        ICommand cEth0 = CommmandFactory.HttpGetBasicCommand(_host.cfg.connectionString, rs.oid, rs.otypeUnversioned, _host.cfg.credential);
-                        SELLEZOTask coldRequestTask = new SELLEZOTask(cEth0, OnResult, 1, -1);
-                        coldRequestTask.timeout = 5;//-- waiting for reset, so change to 5 seconds
-                        SELLEZOQueue.AddTask(coldRequestTask);
+                        ICommand cmd = CommmandFactory.HttpGetBasicCommand(_host.cfg.connectionString, rs.oid, rs.otypeUnversioned, _host.cfg.credential);
+                        SELLEZOTask task = new SELLEZOTask(cmd, OnResult, Constants.TASK_PRIORITY_HIGH, -1);
+                        task.timeout = 5;//-- waiting for reset, so change to 5 seconds
+                        SELLEZOQueue.AddTask(task);
                     }
                     else
                     {
@@ -182,7 +182,7 @@ namespace Eldeto.Redfish.Connector
                     }                    
                     break;
                 case "#ServiceRoot.ServiceRoot":
-                    if (result.state == 2 && result.code == 200)
+                    if (result.state == Constants.TASK_DONE && result.code == 200)
                     {
                         pingSuccess++;
                         pingFailure = 0;
@@ -206,10 +206,10 @@ namespace Eldeto.Redfish.Connector
                             rs.otype = "#ServiceRoot.ServiceRoot";
                             rs.oid = "/redfish/v1";
 
-                            ICommand cEth0 = CommmandFactory.HttpGetBasicCommand(_host.cfg.connectionString, rs.oid, rs.otypeUnversioned, _host.cfg.credential);
-                            SELLEZOTask coldRequestTask = new SELLEZOTask(cEth0, OnResult, 1, -1);
-                            coldRequestTask.timeout = 5;//-- waiting for reset, so change to 5 seconds
-                            SELLEZOQueue.AddTask(coldRequestTask);
+                            ICommand cmd = CommmandFactory.HttpGetBasicCommand(_host.cfg.connectionString, rs.oid, rs.otypeUnversioned, _host.cfg.credential);
+                            SELLEZOTask task = new SELLEZOTask(cmd, OnResult, Constants.TASK_PRIORITY_HIGH, -1);
+                            task.timeout = 5;//-- waiting for reset, so change to 5 seconds
+                            SELLEZOQueue.AddTask(task);
                         }
                     }
                     break;
@@ -251,9 +251,9 @@ namespace Eldeto.Redfish.Connector
             rs.oid = "/redfish/v1";
 
             cmd = CommmandFactory.HttpGetBasicCommand(_host.cfg.connectionString, rs.oid, rs.otypeUnversioned, _host.cfg.credential);
-            SELLEZOTask coldRequestTask = new SELLEZOTask(cmd, OnResult, 0, intervalPing);
-            coldRequestTask.timeout = 5;//-- waiting for reset, so change to 5 seconds
-            SELLEZOQueue.AddTask(coldRequestTask);
+            SELLEZOTask task = new SELLEZOTask(cmd, OnResult, Constants.TASK_PRIORITY_LOW, intervalPing);
+            task.timeout = 5;//-- waiting for reset, so change to 5 seconds
+            SELLEZOQueue.AddTask(task);
             
             
         }
@@ -263,16 +263,16 @@ namespace Eldeto.Redfish.Connector
             switch (result.type)
             {
                 case "#ServiceRoot.ServiceRoot":
-                    if (result.state == 2 && result.code == 200)
+                    if (result.state == Constants.TASK_DONE && result.code == 200)
                     {
                        //-- Heal state, no need to rebuild redfish api to http. 
                         _host.ChangeState(new CheckRFServiceState());
                     }
                     else
                     {
-                        SELLEZOTask coldRequestTask = new SELLEZOTask(cmd, OnResult, 0, intervalPing);
-                        coldRequestTask.timeout = 5;//-- waiting for reset, so change to 5 seconds
-                        SELLEZOQueue.AddTask(coldRequestTask);
+                        SELLEZOTask task = new SELLEZOTask(cmd, OnResult, Constants.TASK_PRIORITY_LOW, intervalPing);
+                        task.timeout = 5;//-- waiting for reset, so change to 5 seconds
+                        SELLEZOQueue.AddTask(task);
                     }
                     break;
                 default:
@@ -294,9 +294,9 @@ namespace Eldeto.Redfish.Connector
             rs.oid = "/redfish/v1";
 
             cmd = CommmandFactory.HttpGetBasicCommand(_host.cfg.connectionString, rs.oid, rs.otypeUnversioned, _host.cfg.credential);
-            SELLEZOTask coldRequestTask = new SELLEZOTask(cmd, OnResult, 1, -1);
-            coldRequestTask.timeout = 5;//-- waiting for reset, so change to 5 seconds
-            SELLEZOQueue.AddTask(coldRequestTask);
+            SELLEZOTask task = new SELLEZOTask(cmd, OnResult, Constants.TASK_PRIORITY_HIGH, -1);
+            task.timeout = 5;//-- waiting for reset, so change to 5 seconds
+            SELLEZOQueue.AddTask(task);
         }
 
         protected override void httpResult(string ip, string method, string oid, SELLEZOResult result)
@@ -305,7 +305,7 @@ namespace Eldeto.Redfish.Connector
             {
 
                 case "#ServiceRoot.ServiceRoot":
-                    if (result.state == 2 && result.code == 200)
+                    if (result.state == Constants.TASK_DONE && result.code == 200)
                     {
                         pingSuccess++;
                         pingFailure = 0;
@@ -326,8 +326,8 @@ namespace Eldeto.Redfish.Connector
                         _message = "Check redfish service failure " + pingFailure.ToString();
                         
                         //-- trying again.
-                        SELLEZOTask coldRequestTask = new SELLEZOTask(cmd, OnResult, 1, -1);
-                        SELLEZOQueue.AddTask(coldRequestTask);
+                        SELLEZOTask task = new SELLEZOTask(cmd, OnResult, Constants.TASK_PRIORITY_HIGH, -1);
+                        SELLEZOQueue.AddTask(task);
                     }
                     break;
                 default:
@@ -387,14 +387,14 @@ namespace Eldeto.Redfish.Connector
             File.WriteAllText(resfile + ".discovering", string.Empty);
             File.WriteAllText(actfile + ".discovering", string.Empty);
 
-            ICommand cENT = CommmandFactory.GetDEEPCommand(_host.cfg.connectionString, _host.cfg.credential);
-            SELLEZOTask task = new SELLEZOTask(cENT, OnResult, 1);
+            ICommand cmd = CommmandFactory.GetDEEPCommand(_host.cfg.connectionString, _host.cfg.credential);
+            SELLEZOTask task = new SELLEZOTask(cmd, OnResult, Constants.TASK_PRIORITY_HIGH);
             SELLEZOQueue.AddTask(task);
         }
 
         protected override void deepResult(string ip, SELLEZOResult result)
         {
-            if (result.state != 2)
+            if (result.state != Constants.TASK_DONE)
             {
                 _host.ChangeState(new AbsentState("Host " + ip + " deep resource failed."));
             }

@@ -237,9 +237,9 @@ namespace ObreNia
                     case "addCredential":
                         {
                             int res = instance.ipcClient.addCredential((string)param["credentialName"], "", (string)param["username"], (string)param["password"]);
-                            if (res == -1)
+                            if (res == Constants.IPC_EXCEPTION)
                                 System.Windows.MessageBox.Show("Exception");
-                            else if (res == 3)
+                            else if (res == Constants.IPC_DUPLICATE)
                                 System.Windows.MessageBox.Show("Cannot add credential " + (string)param["credentialName"] + " already exists.");
                             else
                                 System.Windows.MessageBox.Show("Done.");
@@ -253,11 +253,11 @@ namespace ObreNia
                     case "updCredential":
                         {
                             int res = instance.ipcClient.updCredential((string)param["credentialName"], "", (string)param["old_username"], (string)param["old_password"], (string)param["username"], (string)param["password"]);
-                            if (res == -1)
+                            if (res == Constants.IPC_EXCEPTION)
                                 System.Windows.MessageBox.Show("Exception");
-                            else if (res == 1)
+                            else if (res == Constants.IPC_NOTFOUND)
                                 System.Windows.MessageBox.Show("Cannot update credential, " + (string)param["credentialName"] + " not found.");
-                            else if(res == 2)
+                            else if(res == Constants.IPC_WRONG_USN_PSW)
                                 System.Windows.MessageBox.Show("Failed to update credential.");
                             else
                                 System.Windows.MessageBox.Show("Done.");
@@ -267,11 +267,11 @@ namespace ObreNia
                     case "delCredential":
                         {
                             int res = instance.ipcClient.delCredential((string)param["credentialName"], (string)param["old_username"], (string)param["old_password"]);
-                            if (res == -1)
+                            if (res == Constants.IPC_EXCEPTION)
                                 System.Windows.MessageBox.Show("Exception");
-                            else if (res == 1)
+                            else if (res == Constants.IPC_NOTFOUND)
                                 System.Windows.MessageBox.Show("Cannot delete credential, " + (string)param["credentialName"] + " not found.");
-                            else if (res == 2)
+                            else if (res == Constants.IPC_WRONG_USN_PSW)
                                 System.Windows.MessageBox.Show("Failed to delete credential.");
                             else
                                 System.Windows.MessageBox.Show("Done.");
