@@ -537,13 +537,13 @@ namespace JalbeZa
                                                     break;
                                                 if (row.ContainsKey("@odata.id"))
                                                 {
-                                                    ICommand cmd1 = CommmandFactory.HttpGetBasicCommand(ip, row["@odata.id"], "#LogEntry.LogEntry", host.cfg.credential, "");
-                                                    SELLEZOTask task1 = new SELLEZOTask(cmd1, null, Constants.TASK_PRIORITY_HIGH, -1);
-                                                    task1.maxRetry = 5;
-                                                    SELLEZOResult result1 = task1.runImm();
-                                                    if ((result1.state == Constants.TASK_DONE) && (result1.code == 200))
+                                                    ICommand recordCmd = CommmandFactory.HttpGetBasicCommand(ip, row["@odata.id"], "#LogEntry.LogEntry", host.cfg.credential, "");
+                                                    SELLEZOTask recordTask = new SELLEZOTask(recordCmd, null, Constants.TASK_PRIORITY_HIGH, -1);
+                                                    recordTask.maxRetry = 5;
+                                                    SELLEZOResult recordResult = recordTask.runImm();
+                                                    if ((recordResult.state == Constants.TASK_DONE) && (recordResult.code == 200))
                                                     {
-                                                        JsonObject record = new JsonObject(serializer.Deserialize<dynamic>(result1.data));
+                                                        JsonObject record = new JsonObject(serializer.Deserialize<dynamic>(recordResult.data));
                                                         string type = getProperty(record, "EntryType", 0);
                                                         if (type.Equals("N/A"))
                                                         {
@@ -754,13 +754,13 @@ namespace JalbeZa
                                                     break;
                                                 if (row.ContainsKey("@odata.id"))
                                                 {
-                                                    ICommand cmd1 = CommmandFactory.HttpGetBasicCommand(ip, row["@odata.id"], "#LogEntry.LogEntry", host.cfg.credential, "");
-                                                    SELLEZOTask task1 = new SELLEZOTask(cmd1, null, Constants.TASK_PRIORITY_HIGH, -1);
-                                                    task1.maxRetry = 5;
-                                                    SELLEZOResult result1 = task1.runImm();
-                                                    if ((result1.state == Constants.TASK_DONE) && (result1.code == 200))
+                                                    ICommand recordCmd = CommmandFactory.HttpGetBasicCommand(ip, row["@odata.id"], "#LogEntry.LogEntry", host.cfg.credential, "");
+                                                    SELLEZOTask recordTask = new SELLEZOTask(recordCmd, null, Constants.TASK_PRIORITY_HIGH, -1);
+                                                    recordTask.maxRetry = 5;
+                                                    SELLEZOResult recordResult = recordTask.runImm();
+                                                    if ((recordResult.state == Constants.TASK_DONE) && (recordResult.code == 200))
                                                     {
-                                                        JsonObject record = new JsonObject(serializer.Deserialize<dynamic>(result1.data));
+                                                        JsonObject record = new JsonObject(serializer.Deserialize<dynamic>(recordResult.data));
                                                         string type = getProperty(record, "EntryType", 0);
                                                         if (type.Equals("N/A"))
                                                         {

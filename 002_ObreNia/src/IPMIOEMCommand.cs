@@ -1050,13 +1050,13 @@ namespace ObreNia
             if (!BoardID.Equals("N/A"))
             {
                 int BoardID_Int = Convert.ToInt32(BoardID, 16);
-                int num1 = (BoardID_Int & 0x0000FF00) >> 8;
-                int num2 = (BoardID_Int & 0x000000FF);
+                int highByte = (BoardID_Int & 0x0000FF00) >> 8;
+                int lowByte = (BoardID_Int & 0x000000FF);
 
                 foreach (string[] match in idToBoard)
                 {
-                    if (num1 == Convert.ToInt32(match[1], 16) &&
-                        num2 == Convert.ToInt32(match[2], 16))
+                    if (highByte == Convert.ToInt32(match[1], 16) &&
+                        lowByte == Convert.ToInt32(match[2], 16))
                         return match[0];
                 }
             }

@@ -17,7 +17,7 @@ namespace ObreNia
 {
     public class IPCClient : IPCServiceCallback
     {
-        private static DuplexChannelFactory<IPCService> l_factory = null;
+        private static DuplexChannelFactory<IPCService> _factory = null;
         private static IPCService _ipcService = null;
 
         private static IPCClient _instance = null;
@@ -45,13 +45,13 @@ namespace ObreNia
                     };
 
                     _instance = new IPCClient();
-                    l_factory = new DuplexChannelFactory<IPCService>(new InstanceContext(_instance), binding, new EndpointAddress("net.pipe://localhost/EldetoRedfishConnector"));
-                    _ipcService = l_factory.CreateChannel();
+                    _factory = new DuplexChannelFactory<IPCService>(new InstanceContext(_instance), binding, new EndpointAddress("net.pipe://localhost/EldetoRedfishConnector"));
+                    _ipcService = _factory.CreateChannel();
                 }
                 catch (CommunicationException e)
                 {
                     MyLog.writeLog("IPCClient.GetInstance", e.Message);
-                    l_factory.Abort();
+                    _factory.Abort();
                 }
                 catch (TimeoutException toe)
                 {
@@ -69,12 +69,12 @@ namespace ObreNia
 
         public bool opened()
         {
-            return (l_factory != null && l_factory.State == CommunicationState.Opened);
+            return (_factory != null && _factory.State == CommunicationState.Opened);
         }
 
         static void open()
         {
-            if (l_factory.State != CommunicationState.Opened)
+            if (_factory.State != CommunicationState.Opened)
             {
                 NetNamedPipeBinding binding = new NetNamedPipeBinding
                 {
@@ -86,14 +86,14 @@ namespace ObreNia
                 };
 
                 _instance = new IPCClient();
-                l_factory = new DuplexChannelFactory<IPCService>(new InstanceContext(_instance), binding, new EndpointAddress("net.pipe://localhost/EldetoRedfishConnector"));
-                _ipcService = l_factory.CreateChannel();
+                _factory = new DuplexChannelFactory<IPCService>(new InstanceContext(_instance), binding, new EndpointAddress("net.pipe://localhost/EldetoRedfishConnector"));
+                _ipcService = _factory.CreateChannel();
             }
         }
 
         static void abort()
         {
-            l_factory.Abort();
+            _factory.Abort();
         }
 
         private IPCService service
