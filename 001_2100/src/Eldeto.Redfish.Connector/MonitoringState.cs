@@ -159,7 +159,7 @@ namespace Eldeto.Redfish.Connector
                         if (result.code != 200) { break; }
 
                         System.Web.Script.Serialization.JavaScriptSerializer ser = new System.Web.Script.Serialization.JavaScriptSerializer() { MaxJsonLength = int.MaxValue };
-                        JsonObject array = new JsonObject(ser.Deserialize<dynamic>((result.data)));
+                        JsonObject array = new JsonObject(ser.Deserialize<dynamic>(result.data));
                         
                         if (!array.ContainsKey("Members")) { break; }
 
@@ -174,19 +174,19 @@ namespace Eldeto.Redfish.Connector
 
                                 if(rst.state == (int)BASIC_COMMAND_ERRORS.RESULT_OK && rst.code == 200)
                                 {
-                                    JsonObject rstdatalist = new JsonObject(ser.Deserialize<dynamic>((rst.data)));
+                                    JsonObject record = new JsonObject(ser.Deserialize<dynamic>(rst.data));
                                     string element = "";
-                                    if (rstdatalist.ContainsKey("EntryType") == false)
+                                    if (record.ContainsKey("EntryType") == false)
                                     {
                                         element = "mel";
                                     }
-                                    else if (rstdatalist["EntryType"].Equals("Event") )
+                                    else if (record["EntryType"].Equals("Event") )
                                     {
-                                        if(rstdatalist.ContainsKey("MessageId") == true)
+                                        if(record.ContainsKey("MessageId") == true)
                                         {
                                             element = "mel";
                                         }
-                                        else if (rstdatalist.ContainsKey("SensorType") || rstdatalist.ContainsKey("OemSensorType"))
+                                        else if (record.ContainsKey("SensorType") || record.ContainsKey("OemSensorType"))
                                         {
                                             element = "hel";
                                         }
@@ -195,11 +195,11 @@ namespace Eldeto.Redfish.Connector
                                             element = "mel";
                                         }
                                     }
-                                    else if (rstdatalist["EntryType"].Equals("Oem") || rstdatalist["EntryType"].Equals("OEM"))
+                                    else if (record["EntryType"].Equals("Oem") || record["EntryType"].Equals("OEM"))
                                     {
                                         element = "mel";
                                     }
-                                    else if (rstdatalist["EntryType"].Equals("SEL"))
+                                    else if (record["EntryType"].Equals("SEL"))
                                     {
                                         element = "hel";
                                     }

@@ -565,8 +565,7 @@ namespace ObreNia
         }
         private void btnTest_Click(object sender, RoutedEventArgs e)
         {
-            String result = "";
-            result = ipcClient.getWorkerTaskCount();
+            String result = ipcClient.getWorkerTaskCount();
             textBox.AppendText("workers;tasks;scheduled" + System.Environment.NewLine);
             textBox.AppendText(result  + System.Environment.NewLine);
             textBox.ScrollToEnd();
@@ -591,7 +590,6 @@ namespace ObreNia
 
         private String fetchFRUData(string ip)
         {
-            DateTime refreshAt = DateTime.UtcNow;
             JavaScriptSerializer json_parser = new JavaScriptSerializer();
             json_parser.MaxJsonLength = Int32.MaxValue;
             return json_parser.Serialize(assetList.hosts[ip].fru);
