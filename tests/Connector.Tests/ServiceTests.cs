@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Eldeto.Redfish.Connector;
 using Xunit;
 
@@ -36,7 +37,8 @@ namespace Connector.Tests
             taken.Start();
             using (ServiceRun svc = new ServiceRun())
             {
-                Assert.Contains("OnStart Exception", svc.log);
+                ServiceRun.waitFor(() => svc.log.Contains("OnStart Exception"));
+                Thread.Sleep(2000);     //-- the taken port answered waitOpen: signals are taken once OnStart has returned
                 taken.Stop();
                 svc.signal("USR1");
                 ServiceRun.waitFor(() => svc.log.Contains("OnPause"));
