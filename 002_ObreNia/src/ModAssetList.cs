@@ -222,15 +222,12 @@ namespace ObreNia
 
         private void H_OnStateChanged(object sender, State e)
         {
-            string json = jss.Serialize(e);
-            string script = "";
-            script = name + ".setState('" + escapeJS(e.ip) + "','" + escapeJS(e.status) + "','" + escapeJS(e.health) + "','" + escapeJS(e.message) + "');";
+            string script = name + ".setState('" + escapeJS(e.ip) + "','" + escapeJS(e.status) + "','" + escapeJS(e.health) + "','" + escapeJS(e.message) + "');";
             runJS("runJS", script);
         }
 
         private void H_OnCellChanged(object sender, CellRecord e)
         {
-            string json = jss.Serialize(e);
             string script = "";
             switch (e.name)
             {

@@ -193,8 +193,7 @@ function fnRemoveHosts() {
         {
             get
             {
-                string script = "";
-                script = "return $('#" + _target + "').length;";
+                string script = "return $('#" + _target + "').length;";
                 string result = runJS("runJS", script);
                 if (result == "0") {
                     return false;
@@ -259,8 +258,7 @@ function fnRemoveHosts() {
 
         private void setModel(string name)
         {
-            string script = "";
-            script = "$('#" + _target + "').data('model','" + name + "');";
+            string script = "$('#" + _target + "').data('model','" + name + "');";
             runJS("runJS", script);
         }
 
@@ -332,8 +330,7 @@ function fnRemoveHosts() {
             {
                 if (!targetExists) { return false; }
                 _ip = ip;
-                string script = "";
-                script = script + name + ".render('" + escapeJS(ip) + "');";
+                string script = name + ".render('" + escapeJS(ip) + "');";
                 runJS("runJS", script);
                 return true;
             }

@@ -160,8 +160,7 @@ namespace Eldeto.Redfish.Connector
             }
 
             //REMOVE SLASH
-             string slash ="";
-            slash = url[url.Length - 1].ToString();
+            string slash = url[url.Length - 1].ToString();
            
             if (slash == "/") 
             {
