@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.ServiceModel;
 using System.Threading;
 using Eldeto.Redfish.Connector;
@@ -31,7 +32,14 @@ namespace Connector.Tests
             });
             waitFor(() => log.Contains("OnStart"));
             waitOpen();
-            Thread.Sleep(2000);     //-- mono-service takes signals only once OnStart has returned
+            waitFor(signalsCaught);
+        }
+
+        //-- mono-service sets its USR1, USR2 and TERM handlers once OnStart has returned; a signal before that ends it
+        bool signalsCaught()
+        {
+            string mask = File.ReadAllLines("/proc/" + process.Id + "/status").First(l => l.StartsWith("SigCgt:")).Substring(7).Trim();
+            return (Convert.ToUInt64(mask, 16) & 0x4a00) == 0x4a00;
         }
 
         static void copy(string from, string to)

@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using Eldeto.Redfish.Connector;
 using Xunit;
 
@@ -37,8 +36,7 @@ namespace Connector.Tests
             taken.Start();
             using (ServiceRun svc = new ServiceRun())
             {
-                ServiceRun.waitFor(() => svc.log.Contains("OnStart Exception"));
-                Thread.Sleep(2000);     //-- the taken port answered waitOpen: signals are taken once OnStart has returned
+                Assert.Contains("OnStart Exception", svc.log);
                 taken.Stop();
                 svc.signal("USR1");
                 ServiceRun.waitFor(() => svc.log.Contains("OnPause"));
