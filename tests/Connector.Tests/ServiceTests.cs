@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Eldeto.Redfish.Connector;
 using Xunit;
 
@@ -40,6 +41,7 @@ namespace Connector.Tests
                 taken.Stop();
                 svc.signal("USR1");
                 ServiceRun.waitFor(() => svc.log.Contains("OnPause"));
+                Thread.Sleep(2000);     //-- a signal that comes while OnPause runs can be lost, and no closing port shows its end here
                 svc.signal("USR2");
                 ServiceRun.waitFor(() => svc.log.Contains("OnContinue"));
                 ServiceRun.waitOpen();
