@@ -333,9 +333,8 @@ namespace JalbeZa
                 {
                     result.state = Constants.TASK_EXCEPTION;
                     result.errorMsg = e.Message;
+                    re = serializer.Serialize(result);
                 }
-                if (re.Length > maxLength)
-                    re = re.Substring(0, maxLength);
                 if (re.Length > maxLength)
                 {
                     return "";

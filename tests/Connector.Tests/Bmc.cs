@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Text;
 using com.Eldeto.Log;
 
 namespace Connector.Tests
@@ -18,6 +20,19 @@ namespace Connector.Tests
                 RedirectStandardOutput = true
             });
             process.StandardOutput.ReadLine();
+        }
+
+        //-- merges a JSON body into one of the stand-in's resources
+        public static void patch(string ip, string oid, string json)
+        {
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://" + ip + oid);
+            request.Method = "PATCH";
+            request.Headers.Add("Authorization", "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("admin:secret")));
+            request.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+            byte[] body = Encoding.UTF8.GetBytes(json);
+            using (Stream stream = request.GetRequestStream())
+                stream.Write(body, 0, body.Length);
+            request.GetResponse().Close();
         }
 
         public void Dispose()

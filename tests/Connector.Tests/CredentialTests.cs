@@ -24,6 +24,12 @@ namespace Connector.Tests
             Assert.DoesNotContain("secret1", stored);
             Assert.Equal("secret1", AEScrypto.Decrypt(CredentialManager.getCredential(name).Password));
 
+            //-- another program's credential that holds the prefix further on is not listed
+            CredentialManagement.Credential foreign = new CredentialManagement.Credential { Target = "Other_Eldeto_SCOM-Plugin_" + name, Username = "u", Password = "p" };
+            foreign.Save();
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(svc.getCredentialNames(), name));
+            foreign.Delete();
+
             Assert.Equal(1, svc.updCredential("missing" + name, "", "admin", "secret1", "admin", "x"));
             Assert.Equal(2, svc.updCredential(name, "", "nobody", "secret1", "admin", "x"));
             Assert.Equal(2, svc.updCredential(name, "", "admin", "wrong", "admin", "x"));

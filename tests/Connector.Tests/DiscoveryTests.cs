@@ -46,6 +46,13 @@ namespace Connector.Tests
                 //-- a host name that does not resolve answers too
                 Assert.StartsWith("-2;", discover(svc, "{\"mode\":\"single\",\"ip\":\"nosuchbmc.invalid\",\"credential\":\"lab\"}")["nosuchbmc.invalid"]);
 
+                //-- a licence list that does not parse answers its error instead of searching on
+                using (new Bmc("127.0.0.6"))
+                {
+                    Bmc.patch("127.0.0.6", "/redfish/v1/Managers/1/LicenseManager/QueryLicense", "{\"Licenses\":[\"SFT-OOB-LIC\"]}");
+                    Assert.StartsWith("-4;", discover(svc, "{\"mode\":\"single\",\"ip\":\"127.0.0.6\",\"credential\":\"lab\"}")["127.0.0.6"]);
+                }
+
                 //-- the BMCs' certificates are accepted for each request alone, not for the whole process
                 Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
             }

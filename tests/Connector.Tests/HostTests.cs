@@ -92,11 +92,14 @@ namespace Connector.Tests
                     waitRefused(ipc);
                 }
 
+                //-- a result longer than the IPC limit answers nothing rather than cut JSON
+                Bmc.patch(IP, "/redfish/v1", "{\"Oem\":\"" + new string('x', 300000) + "\"}");
                 using (ServiceRun next = new ServiceRun(dir))
                 {
                     IPCService ipc = next.client();
                     Assert.Contains("\"connectionString\":\"" + IP + "\"", ipc.getHosts());
                     waitRefused(ipc);
+                    Assert.Equal("", ipc.getResult(IP, "HTTP;" + IP + ";GET;/redfish/v1"));
 
                     Assert.Equal(0, ipc.removeHost(IP));
                     Assert.Equal("[]", ipc.getHosts());

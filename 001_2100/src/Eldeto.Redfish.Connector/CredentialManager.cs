@@ -84,7 +84,7 @@ namespace Eldeto.Redfish.Connector
                 credSet.Load();
                 foreach (Credential cred in credSet)
                 {
-                    if (cred.Target.Contains(target_prefix))
+                    if (cred.Target.StartsWith(target_prefix))
                     {
                         CredentialItem item = new CredentialItem();
                         item.name = cred.Target.Substring(target_prefix.Length);

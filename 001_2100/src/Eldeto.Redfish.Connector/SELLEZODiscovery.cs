@@ -310,6 +310,7 @@ namespace Eldeto.Redfish.Connector
             catch (Exception e)
             {
                 MyLog.writeLog("SELLEZODiscovery.OnResult", e.Message);
+                _results[Regex.Split(key, ";")[1]] = "-4;" + e.Message;
             }
             finally { mut.ReleaseMutex(); }
         }
