@@ -850,7 +850,8 @@ namespace ObreNia
                                                         record.Interface = (string)jo["Oem"]["Eldeto"]["Interface"];
                                                         record.User = (string)jo["Oem"]["Eldeto"]["User"];
                                                         record.Source = (string)jo["Oem"]["Eldeto"]["Source"];
-                                                        record.Source = (string)jo["Oem"]["Eldeto"]["IPAddress"];
+                                                        if (jo["Oem"]["Eldeto"].ContainsKey("IPAddress"))
+                                                            record.Source = (string)jo["Oem"]["Eldeto"]["IPAddress"];
                                                         record.Severity = (string)jo["Oem"]["Eldeto"]["Severity"];
                                                     }
                                                 }
@@ -862,7 +863,8 @@ namespace ObreNia
                                                 record.Interface = (string)jo["Interface"];
                                                 record.User = (string)jo["User"];
                                                 record.Source = (string)jo["Source"];
-                                                record.Source = (string)jo["IPAddress"];
+                                                if (jo.ContainsKey("IPAddress"))
+                                                    record.Source = (string)jo["IPAddress"];
                                             }
 
                                             melTable.records.Add(record);

@@ -31,9 +31,56 @@ namespace ObreNia
 
         public static IPCClient GetInstance()
         {
-            if (_instance == null)
+            lock (_lock)
             {
-                try
+                if (_instance == null)
+                {
+                    try
+                    {
+                        NetNamedPipeBinding binding = new NetNamedPipeBinding
+                        {
+                            MaxReceivedMessageSize = 512 * 1000,
+                            ReaderQuotas = new System.Xml.XmlDictionaryReaderQuotas
+                            {
+                                MaxStringContentLength = 256 * 1000
+                            }
+                        };
+
+                        _instance = new IPCClient();
+                        _factory = new DuplexChannelFactory<IPCService>(new InstanceContext(_instance), binding, new EndpointAddress("net.pipe://localhost/EldetoRedfishConnector"));
+                        _ipcService = _factory.CreateChannel();
+                    }
+                    catch (CommunicationException e)
+                    {
+                        MyLog.writeLog("IPCClient.GetInstance", e.Message);
+                        _factory.Abort();
+                    }
+                    catch (TimeoutException toe)
+                    {
+                        MyLog.writeLog("IPCClient.GetInstance", toe.Message);
+                    }
+                    catch (Exception e)
+                    {
+                        MyLog.writeLog("IPCClient.GetInstance", e.Message);
+                        _instance = null;
+                        return null;
+                    }
+                }
+            }
+
+            return _instance;
+        }
+
+        public bool opened()
+        {
+            return (_factory != null && _factory.State == CommunicationState.Opened);
+        }
+
+        static void open()
+        {
+            lock (_lock)
+            {
+                if (_factory.State != CommunicationState.Opened)
                 {
                     NetNamedPipeBinding binding = new NetNamedPipeBinding
                     {
@@ -48,52 +95,15 @@ namespace ObreNia
                     _factory = new DuplexChannelFactory<IPCService>(new InstanceContext(_instance), binding, new EndpointAddress("net.pipe://localhost/EldetoRedfishConnector"));
                     _ipcService = _factory.CreateChannel();
                 }
-                catch (CommunicationException e)
-                {
-                    MyLog.writeLog("IPCClient.GetInstance", e.Message);
-                    _factory.Abort();
-                }
-                catch (TimeoutException toe)
-                {
-                    MyLog.writeLog("IPCClient.GetInstance", toe.Message);
-                }
-                catch (Exception e)
-                {
-                    MyLog.writeLog("IPCClient.GetInstance", e.Message);
-                    return null;
-                }
-            }
-
-            return _instance;
-        }
-
-        public bool opened()
-        {
-            return (_factory != null && _factory.State == CommunicationState.Opened);
-        }
-
-        static void open()
-        {
-            if (_factory.State != CommunicationState.Opened)
-            {
-                NetNamedPipeBinding binding = new NetNamedPipeBinding
-                {
-                    MaxReceivedMessageSize = 512 * 1000,
-                    ReaderQuotas = new System.Xml.XmlDictionaryReaderQuotas
-                    {
-                        MaxStringContentLength = 256 * 1000
-                    }
-                };
-
-                _instance = new IPCClient();
-                _factory = new DuplexChannelFactory<IPCService>(new InstanceContext(_instance), binding, new EndpointAddress("net.pipe://localhost/EldetoRedfishConnector"));
-                _ipcService = _factory.CreateChannel();
             }
         }
 
         static void abort()
         {
-            _factory.Abort();
+            lock (_lock)
+            {
+                _factory.Abort();
+            }
         }
 
         private IPCService service
@@ -218,8 +228,9 @@ namespace ObreNia
                 }
                 catch (Exception e)
                 {
+                    MyLog.writeLog("IPCClient.getDeepResult", e.Message);
                     abort();
-                    _return = e.Message;
+                    _return = "";
                     ++count;
                     continue;
                 }
@@ -315,8 +326,9 @@ namespace ObreNia
                 }
                 catch (Exception e)
                 {
+                    MyLog.writeLog("IPCClient.getWorkerTaskCount", e.Message);
                     abort();
-                    _return = e.Message;
+                    _return = "-1;-1;-1";
                     ++count;
                     continue;
                 }
@@ -552,8 +564,9 @@ namespace ObreNia
                 }
                 catch (Exception e)
                 {
+                    MyLog.writeLog("IPCClient.getDiscoveries", e.Message);
                     abort();
-                    _return = e.Message;
+                    _return = "";
                     ++count;
                     continue;
                 }

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using System.Linq;
 using com.Eldeto.JsonObject;
+using Eldeto.Redfish.Connector;
 using ObreNia;
 using Xunit;
 
@@ -40,6 +42,20 @@ namespace ObreNia.Tests
             assetList.setRefreshing("", -1, 2);
             Assert.Equal(2, assetList._tabIndex);
             Assert.Contains("assetList.removeRow('127.0.0.2');", scripts);
+        }
+
+        [Fact]
+        public void MaintenanceLogEntryKeepsItsSourceWhenItHasNoAddress()
+        {
+            List<string> scripts = new List<string>();
+            ModAssetList assetList = new ModAssetList((func, script) => { scripts.Add(script); return "1"; }, "assetlist", "assetList");
+            assetList.addHost("127.0.0.2", "127.0.0.2");
+            Host host = assetList.hosts["127.0.0.2"];
+            host.monitor();
+            host.FetchCallback(new SELLEZOResult { type = "#LogEntry.LogEntry", state = 2, code = 200, data =
+                "{\"Id\":\"1\",\"EntryType\":\"Oem\",\"Message\":\"Session logged in.\",\"Oem\":{\"Eldeto\":{\"Interface\":\"Web\",\"User\":\"admin\",\"Source\":\"Console\",\"Severity\":\"OK\"}}}" });
+            host.maintenance();
+            Assert.Equal("Console", host.melTable.records.Single().Source);
         }
 
         [Fact]

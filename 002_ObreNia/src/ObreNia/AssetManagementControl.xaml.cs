@@ -63,13 +63,15 @@ namespace ObreNia
             else
             {
                 result = default(T);
-                ManualResetEvent reset = new ManualResetEvent(false);
-                this.Dispatcher.Invoke(new Action(() =>
+                using (ManualResetEvent reset = new ManualResetEvent(false))
                 {
-                    result = action.Invoke();
-                    reset.Set();
-                }));
-                reset.WaitOne();
+                    this.Dispatcher.Invoke(new Action(() =>
+                    {
+                        result = action.Invoke();
+                        reset.Set();
+                    }));
+                    reset.WaitOne();
+                }
             }
 
             return result;
@@ -298,17 +300,19 @@ namespace ObreNia
             string resultstring = "";
             try
             {
-                ManualResetEvent reset = new ManualResetEvent(false);
-                this.Dispatcher.Invoke(new Action(() =>
+                using (ManualResetEvent reset = new ManualResetEvent(false))
                 {
-                    var result = wb.InvokeScript(func, new Object[] { param });
-                    if (result != null)
-                        resultstring = result.ToString();
-                    else
-                        resultstring = "";
-                    reset.Set();
-                }));
-                reset.WaitOne();
+                    this.Dispatcher.Invoke(new Action(() =>
+                    {
+                        var result = wb.InvokeScript(func, new Object[] { param });
+                        if (result != null)
+                            resultstring = result.ToString();
+                        else
+                            resultstring = "";
+                        reset.Set();
+                    }));
+                    reset.WaitOne();
+                }
             }
             catch (Exception e)
             {
@@ -333,17 +337,19 @@ namespace ObreNia
             {
                 try
                 {
-                    ManualResetEvent reset = new ManualResetEvent(false);
-                    this.Dispatcher.Invoke(new Action(() =>
+                    using (ManualResetEvent reset = new ManualResetEvent(false))
                     {
-                        var now = DateTime.UtcNow;
-                        TimeSpan diff = now - start;
-                        start = now;
-                        textBox.AppendText(Convert.ToInt32(diff.TotalMilliseconds).ToString() + "\t" + message + System.Environment.NewLine);
-                        textBox.ScrollToEnd();
-                        reset.Set();
-                    }));
-                    reset.WaitOne();
+                        this.Dispatcher.Invoke(new Action(() =>
+                        {
+                            var now = DateTime.UtcNow;
+                            TimeSpan diff = now - start;
+                            start = now;
+                            textBox.AppendText(Convert.ToInt32(diff.TotalMilliseconds).ToString() + "\t" + message + System.Environment.NewLine);
+                            textBox.ScrollToEnd();
+                            reset.Set();
+                        }));
+                        reset.WaitOne();
+                    }
                 }
                 catch (Exception e)
                 {
